@@ -1,0 +1,19 @@
+/*
+ * Stores a readme asset's icon, title and sections of heading, text, link text and URL.
+ */
+using System;
+using UnityEngine;
+
+public class Readme : ScriptableObject
+{
+    public Texture2D icon;
+    public string title;
+    public Section[] sections;
+    public bool loadedLayout;
+
+    [Serializable]
+    public class Section
+    {
+        public string heading, text, linkText, url;
+    }
+}
