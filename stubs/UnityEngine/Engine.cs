@@ -101,7 +101,9 @@ namespace UnityEngine
         private static IEnumerable<Behaviour> Running() =>
             live.ToList().Where(g => !g.destroyed && g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<Behaviour>().ToList())
-                .Where(b => b.awoken && b.enabled && !b.destroyed && b.gameObject.activeInHierarchy);
+                .Where(b => b.awoken && b.enabled && !b.destroyed && !b.doomed && !Doomed(b.transform) && b.gameObject.activeInHierarchy);
+
+        private static bool Doomed(Transform t) => t != null && (t.gameObject.doomed || Doomed(t.parent));
 
         /// <summary>One frame of dt seconds: fixed updates and physics, Start, Update, coroutines,
         /// LateUpdate, then destruction and scene loads.</summary>
@@ -145,7 +147,7 @@ namespace UnityEngine
 
         internal static void Destroy(Object obj)
         {
-            if (obj) toDestroy.Add(obj);
+            if (obj) { toDestroy.Add(obj); obj.doomed = true; }
         }
 
         internal static void DestroyNow(Object obj)

@@ -20,7 +20,7 @@ namespace UnityEngine
     public class Object
     {
         private string _name;
-        internal bool destroyed;
+        internal bool destroyed, doomed;
 
         public virtual string name { get => _name; set => _name = value; }
 
