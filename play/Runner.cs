@@ -2,14 +2,17 @@
 // frames between them: in real time for play, as fast as possible for the tests.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 public class Runner
 {
@@ -17,6 +20,7 @@ public class Runner
     private readonly bool _realTime;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private double _last;
+    private readonly Dictionary<KeyCode, float> _held = new Dictionary<KeyCode, float>();
 
     public Runner(bool realTime)
     {
@@ -28,6 +32,11 @@ public class Runner
 
     public void Frame()
     {
+        foreach (var key in _held.Where(h => h.Value <= Time.time + 1e-4f).Select(h => h.Key).ToList())
+        {
+            Input.Hold(key, false);
+            _held.Remove(key);
+        }
         if (!_realTime)
         {
             Engine.Step(Step);
@@ -57,9 +66,8 @@ public class Runner
                 case "wait": Wait(Number(w, 1)); return;
                 case "press": Input.Press(Key(w)); break;
                 case "hold":
+                    _held[Key(w)] = Time.time + Number(w, 2);
                     Input.Hold(Key(w), true);
-                    Wait(Number(w, 2));
-                    Input.Hold(Key(w), false);
                     break;
                 case "mouse": Input.mousePosition = new Vector3(Number(w, 1), Number(w, 2), 0); break;
                 case "scroll": Input.Scroll(Number(w, 1)); break;

@@ -320,7 +320,8 @@ public class EnemyAI : NetworkBehaviour
     {
         PlayerController playerController = target.GetComponentInParent<PlayerController>();
 
-        return false;
+        return playerController && (playerController.CurrentActionState == PlayerController.ActionState.Ragdoll
+                                    || playerController.GetComponent<PlayerHealth>().isDead);
     }
 
     [Server]

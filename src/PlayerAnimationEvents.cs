@@ -21,6 +21,10 @@ public class PlayerAnimationEvents : NetworkBehaviour
     
     private void PlayFootstepSound()
     {
+        if (!isLocalPlayer) return;
+
+        AudioManager.Instance.PlayOneShot(FMODEvents.Instance.playerFootsteps, transform.position);
+        CmdPlayFootstepSound(transform.position);
     }
 
     private void EmitFootstepFromNoiseEmitter()

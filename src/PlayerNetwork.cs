@@ -35,7 +35,7 @@ public class PlayerNetwork : NetworkBehaviour
     {
         if (!isLocalPlayer) return;
 
-        if (GameStateManager.Instance.CurrentGameState != GameStateManager.GameState.MainMenu) return;
+        if (GameStateManager.Instance.CurrentGameState != GameStateManager.GameState.Lobby) return;
 
         if (Input.GetKeyDown(KeyCode.Y))
         {

@@ -277,15 +277,26 @@ namespace UnityEngine
             return dst;
         }
 
-        /// <summary>Copies what the engine serializes: public or [SerializeField] fields.</summary>
+        /// <summary>The fields the engine serializes: public or [SerializeField], of a serializable type.</summary>
+        private static IEnumerable<FieldInfo> SerializedFields(Type type)
+        {
+            for (var t = type; t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType))
+                        yield return f;
+        }
+
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
-            for (var t = from.GetType(); t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
-                    if (Serializable(f.FieldType)) f.SetValue(to, Remap(f.GetValue(from), map));
-                }
+            foreach (var f in SerializedFields(from.GetType())) f.SetValue(to, Remap(f.GetValue(from), map));
+        }
+
+        /// <summary>A new component's serialized lists and arrays are empty, never null.</summary>
+        internal static void InitSerialized(Component c)
+        {
+            foreach (var f in SerializedFields(c.GetType()))
+                if (f.GetValue(c) == null && (f.FieldType.IsArray || f.FieldType.IsGenericType))
+                    f.SetValue(c, f.FieldType.IsArray ? Array.CreateInstance(f.FieldType.GetElementType(), 0) : Activator.CreateInstance(f.FieldType));
         }
 
         private static bool Serializable(Type t) => t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)

@@ -84,6 +84,7 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
+            Engine.InitSerialized(c);
             components.Add(c);
             if (alive && activeInHierarchy) Engine.Awaken(c);
             return c;
@@ -225,4 +226,10 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
     }
+}
+
+namespace UnityEngine.Serialization
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }

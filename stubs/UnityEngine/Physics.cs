@@ -215,7 +215,7 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = -1) =>
             Raycast(origin, direction, out _, maxDistance, layerMask);
 
-        /// <summary>The nearest box hit; a ray starting inside a box hits it at distance 0.</summary>
+        /// <summary>The nearest box hit; as in the engine, a box that the ray starts inside is not hit.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = -1)
         {
             hitInfo = default;
@@ -257,7 +257,7 @@ namespace UnityEngine
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
-            return true;
+            return tmin > 0;
         }
     }
 }
