@@ -28,6 +28,7 @@ public class Runner
         Scenes.Register();
         SceneManager.LoadScene(Scenes.MainMenu);
         Frame();
+        Frame();
     }
 
     public void Frame()

@@ -51,12 +51,17 @@ public static class Scenes
 
     #region Main menu
 
-    private static void BuildMainMenu()
+    private static void MainCamera()
     {
         var camera = Obj("Main Camera", null, new Vector3(0, 12, -14));
         camera.tag = "MainCamera";
         camera.transform.rotation = Quaternion.Euler(40, 0, 0);
         camera.AddComponent<Camera>();
+    }
+
+    private static void BuildMainMenu()
+    {
+        MainCamera();
 
         var manager = Obj("NetworkManager");
         manager.AddComponent<SteamScript>();
@@ -81,6 +86,7 @@ public static class Scenes
 
     private static void BuildLobby()
     {
+        MainCamera();
         Floor("Floor", null, Vector3.zero, new Vector3(20, 1, 20));
         for (int i = 0; i < 4; i++) Obj("StartPosition" + i, null, new Vector3(-3 + 2 * i, 0, -3)).AddComponent<NetworkStartPosition>();
     }
@@ -265,6 +271,7 @@ public static class Scenes
     /// the escape trigger stands at the far end of the last room.</summary>
     private static void BuildGame()
     {
+        MainCamera();
         var spawner = Obj("EnemySpawnManager");
         spawner.AddComponent<NetworkIdentity>();
         Add<EnemySpawnManager>(spawner, ("enemyPrefabList", new[] { _enemy }), ("timeBeforeSpawn", 2f));

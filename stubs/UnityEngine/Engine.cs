@@ -94,7 +94,7 @@ namespace UnityEngine
             catch (Exception e)
             {
                 while (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
-                Console.WriteLine($"Exception: {e.GetType().Name}: {e.Message}\n{e.StackTrace}");
+                Console.WriteLine($"Exception: {e.GetType().Name}: {e.Message}\n{e.StackTrace?.Split('\n')[0]}");
             }
         }
 
@@ -282,7 +282,7 @@ namespace UnityEngine
         {
             for (var t = type; t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType))
                         yield return f;
         }
 
