@@ -150,7 +150,7 @@ public static class Scenes
             ("ragdollColliders", new Collider[] { hips.GetComponent<BoxCollider>(), spine.GetComponent<BoxCollider>() }), ("timeToResetBones", 0.5f));
         model.AddComponent<PlayerAnimationEvents>();
         model.AddComponent<NoiseEmitter>();
-        model.AddComponent<LineRenderer>();
+        Add<LineRenderer>(model, ("m_Enabled", false));
         Add<PlayerInteraction>(model, ("targetMask", Mask(Interactable, KeyItem)), ("obstacleMask", Mask(Wall)), ("viewRadius", 2.5f),
             ("viewAngle", 120f), ("heightOffset", 0.5f), ("searchDelay", 0.1f), ("isClosestTargetHighlighted", true));
         Add<PlayerThrowing>(model, ("playerHand", hand.transform), ("throwStrength", 12f), ("upwardKickForce", 3f), ("kickForce", 12f));

@@ -179,6 +179,17 @@ namespace UnityEngine
                 if (g.transform.parent == null && !g.keepOnLoad) DestroyNow(g);
         }
 
+        /// <summary>Destroys every object, kept ones included: a fresh world for the next test.</summary>
+        public static void Reset()
+        {
+            foreach (var g in live.Concat(pending).ToList())
+                if (g.transform.parent == null) DestroyNow(g);
+            coroutines.Clear();
+            toDestroy.Clear();
+            Input.Clear();
+            quitRequested = false;
+        }
+
         internal static void BuildScene(Action build)
         {
             build();
@@ -378,6 +389,14 @@ namespace UnityEngine
         }
 
         internal static void EndFrame() => previous = current;
+
+        internal static void Clear()
+        {
+            held.Clear();
+            once.Clear();
+            current.Clear();
+            previous.Clear();
+        }
 
         public static bool GetKey(KeyCode key) => current.Contains(key);
         public static bool GetKeyDown(KeyCode key) => current.Contains(key) && !previous.Contains(key);
