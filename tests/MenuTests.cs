@@ -30,3 +30,38 @@ public class MenuTests
         Assert.True(NetworkClient.localPlayer.isLocalPlayer);
     }
 }
+
+public class PauseMenuTests
+{
+    [Fact]
+    public void PauseMenuTogglesSwapsPanelsAndDisconnectsTheHost()
+    {
+        using var world = new World();
+        world.Run("click HostButton", "wait 9", "press Escape");
+        var canvas = world.Player.GetComponentInChildren<PauseMenu>().canvas.gameObject;
+        Assert.True(canvas.activeSelf);
+        Assert.False(world.Player.GetComponent<PlayerController>().canMove);
+        world.Run("click ResumeButton");
+        Assert.False(canvas.activeSelf);
+        Assert.True(world.Player.GetComponent<PlayerController>().canMove);
+
+        world.Run("press Escape", "click AudioButton");
+        Assert.False(GameObjectNamed("PausePanel").activeSelf);
+        Assert.True(GameObjectNamed("AudioPanel").activeSelf);
+        world.Run("click BackButton", "click QualityButton", "click InputButton");
+        Assert.True(GameObjectNamed("PausePanel").activeSelf);
+        Assert.Contains("Quality Button", world.Log);
+        Assert.Contains("Input Button", world.Log);
+
+        world.Run("click DisconnectButton", "wait 0.5");
+        Assert.False(NetworkServer.active);
+        Assert.Contains("Leaving lobby with Lobby ID:", world.Log);
+        Assert.Equal(Scenes.MainMenu, UnityEngine.SceneManagement.SceneManager.GetActiveScene().path);
+
+        world.Run("click HostButton", "wait 2");
+        Assert.Equal(2, world.Count("Lobby created with Lobby ID:"));
+        Assert.Single(World.FindAll<PlayerController>());
+    }
+
+    private static GameObject GameObjectNamed(string name) => Engine.Objects.First(g => g.name == name);
+}
