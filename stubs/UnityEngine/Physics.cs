@@ -1,7 +1,7 @@
 // Stand-in for the game engine's physics (UnityEngine): colliders are world axis-aligned boxes;
-// each fixed step moves the loose rigidbodies (gravity, damping), pushes them out of the solid
-// colliders that have no rigidbody, and sends the trigger and collision messages. Overlap and
-// ray queries test the same boxes.
+// each fixed step moves the loose rigidbodies (gravity, damping; slow ones with no force rest),
+// pushes them out of the solid colliders that have no rigidbody, and sends the trigger and
+// collision messages. Overlap and ray queries test the same boxes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,11 +77,13 @@ namespace UnityEngine
         public bool isKinematic, useGravity = true;
         public float mass = 1, linearDamping;
         private Vector3 velocity;
+        internal bool pushed;
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
+            pushed |= force != Vector3.zero;
             velocity += mode switch
             {
                 ForceMode.Force => force / mass * Time.fixedDeltaTime,
@@ -139,6 +141,9 @@ namespace UnityEngine
                 body.transform.position += v * dt;
                 foreach (var own in colliders.Where(c => !c.isTrigger && bodyOf[c] == body))
                     foreach (var solid in solids) PushOut(body, own, solid, ref v);
+                // As the engine puts bodies to sleep: slower than 0.1 m/s with no force on it, it rests.
+                if (!body.pushed && v.sqrMagnitude < 0.01f) v = Vector3.zero;
+                body.pushed = false;
                 body.linearVelocity = v;
             }
             Contacts(colliders, bodyOf);
@@ -181,7 +186,11 @@ namespace UnityEngine
             var before = touching;
             touching = now;
             foreach (var pair in before) if (!now.ContainsKey(pair.Key)) Notify(pair.Value.a, pair.Value.b, "Exit");
-            foreach (var pair in now) if (!before.ContainsKey(pair.Key)) Notify(pair.Value.a, pair.Value.b, "Enter");
+            // A collider that an earlier message of this step disabled starts touching nothing.
+            foreach (var pair in now.ToList())
+                if (before.ContainsKey(pair.Key)) continue;
+                else if (pair.Value.a.m_Enabled && pair.Value.b.m_Enabled) Notify(pair.Value.a, pair.Value.b, "Enter");
+                else now.Remove(pair.Key);
         }
 
         private static void Notify(Collider a, Collider b, string phase)
