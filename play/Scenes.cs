@@ -289,7 +289,7 @@ public static class Scenes
             Floor("Floor", room.transform, Vector3.zero, new Vector3(10, 1, 10));
             for (int d = 0; d < 2; d++)
                 Add<BoxCollider>(Obj("Destination", room.transform, new Vector3(d == 0 ? -2.5f : 2.5f, 0.5f, d == 0 ? -2 : 2), Destination), ("isTrigger", true));
-            if (i > 0) Obj("EnemySpawnPoint", room.transform, new Vector3(0, 0, 2)).AddComponent<EnemySpawnPoint>();
+            if (i > 1) Obj("EnemySpawnPoint", room.transform, new Vector3(0, 0, 2)).AddComponent<EnemySpawnPoint>();
         }
         foreach (float x in new[] { -5.5f, 5.5f }) AddWall("SideWall", new Vector3(x, 1.5f, 15), new Vector3(1, 3, 42));
         AddWall("BackWall", new Vector3(0, 1.5f, -5.5f), new Vector3(10, 3, 1));
