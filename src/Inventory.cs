@@ -10,7 +10,7 @@ public class Inventory : NetworkBehaviour
     
 
     [Header("Inventory Information")]
-    public System.Collections.Generic.Dictionary<GameObject, int> inventory = new ();
+    public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>> inventory = new ();
     [SerializeField] private int maxInventorySlots = 4;
 
 
@@ -33,7 +33,7 @@ public class Inventory : NetworkBehaviour
 
             if (inventoryItemverison)
             {
-                inventory.Add(inventoryItemverison, itemInfo.durability);
+                inventory.Add(new (inventoryItemverison, itemInfo.durability));
                 NetworkServer.Destroy(worldItem);
                 Destroy(worldItem);
             }
@@ -53,7 +53,7 @@ public class Inventory : NetworkBehaviour
         if (inventory.Count > 0)
         {
             var firstItem = inventory.First();
-            inventory.Remove(firstItem.Key);
+            inventory.Remove(firstItem);
         }
 
         else
@@ -66,7 +66,7 @@ public class Inventory : NetworkBehaviour
     [Command(requiresAuthority = false)]
     public void CmdDropAllItemsFromInventory()
     {
-        foreach (var item in inventory)
+        foreach (var item in inventory.ToList())
         {
             CreateDroppedItem();
         }

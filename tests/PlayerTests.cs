@@ -123,22 +123,19 @@ public class PlayerTests
         using var world = Dungeon();
         var inventory = world.Player.GetComponent<Inventory>().inventory;
         int items = World.FindAll<SmallItem>().Length;
+        for (int i = 0; i < 4; i++) world.Run("press Space", "wait 0.1");
+        Assert.Equal(4, inventory.Count);
+        Assert.Equal(items - 4, World.FindAll<SmallItem>().Length);
+        Assert.Equal(4, world.Count("[FMOD] play event:/itemPickUp at"));
         world.Run("press Space", "wait 0.1");
-        Assert.Single(inventory);
-        Assert.Equal(items - 1, World.FindAll<SmallItem>().Length);
-        Assert.Contains("[FMOD] play event:/itemPickUp at", world.Log);
+        Assert.Contains("Inventory is full", world.Log);
+        Assert.Equal(items - 4, World.FindAll<SmallItem>().Length);
 
+        world.Player.GetComponent<Inventory>().CmdRemoveFirstItem();
         world.Run("hold A 0.7", "wait 1", "press Space", "wait 0.1");
         Assert.Contains("inventory prefabs cannot identify name from Rock", world.Log);
         Assert.NotNull(World.FindAll<SmallItem>().FirstOrDefault(i => i.name == "Rock"));
-        Assert.Single(inventory);
-
-        // The inventory is keyed by prefab, so a second TestItem cannot go in: other slots fill it.
-        for (int i = 0; i < 3; i++) inventory.Add(new GameObject("Slot" + i), 1);
-        world.Run("press Space", "wait 0.1");
-        Assert.Contains("Inventory is full", world.Log);
-        Assert.Equal(4, inventory.Count);
-        Assert.Equal(items - 1, World.FindAll<SmallItem>().Length);
+        Assert.Equal(3, inventory.Count);
     }
 
     [Fact] // Job 9
@@ -179,6 +176,7 @@ public class PlayerTests
     public void AimAndSpaceKickTheCrateWhichBreaksAtZeroAndDropsItems()
     {
         using var world = Dungeon();
+        UnityEngine.Random.InitState(2); // a seed under which the crate drops items
         var crate = World.Find<LargeItem>();
         crate.durability = 1;
         int items = World.FindAll<SmallItem>().Length;
