@@ -56,6 +56,7 @@ public class NetworkTests : IDisposable
         _friend.Expect("Game state changed from Lobby to InGame");
         _host.Expect("Spawned 2 enemies in the scene.");
         _friend.Expect("[FMOD] event:/dungeonAmbience start");
+        _friend.Expect("[FMOD] play event:/enemyFootsteps");
         _friend.Send("wait 10");
         _friend.Send("hold W 1");
         _friend.Expect("[FMOD] play event:/playerFootsteps", 1, 30);
