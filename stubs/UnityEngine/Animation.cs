@@ -45,7 +45,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => Set(name, value);
         public float GetFloat(string name) => values.TryGetValue(name, out float v) ? v : 0;
         public void SetLayerWeight(int layerIndex, float weight) => weights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => weights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1 : 0;
 
         public void Play(string stateName, int layer = -1, float normalizedTime = 0)
         {
