@@ -25,8 +25,6 @@ public static class Scenes
     {
         if (_registered) return;
         _registered = true;
-        foreach (string path in new[] { "dungeonAmbience", "playerFootsteps", "enemyFootsteps", "enemyNoiseHeard", "enemyChaseStarted", "itemPickUp", "weaponHit", "crateBreak", "itemImpact" })
-            RuntimeManager.PathToEventReference("event:/" + path);
         _testItem = SmallItemPrefab("TestItem", Interactable);
         _key = SmallItemPrefab("Key", KeyItem);
         _key.AddComponent<Key>();
@@ -70,7 +68,7 @@ public static class Scenes
             ("spawnPrefabs", new[] { _gameStateManager, _enemy, _testItem, _key }), ("maxConnections", 4));
 
         Obj("AudioManager").AddComponent<AudioManager>();
-        var events = Obj("FMODEvents").AddComponent<FMODEvents>();
+        var events = Obj("FMODEvents").AddComponent<FMODEvents>(); // its events are loaded into the bank here
         foreach (var name in new[] { "dungeonAmbience", "playerFootsteps", "enemyFootsteps", "enemyNoiseHeard", "enemyChaseStarted", "itemPickUp", "weaponHit", "crateBreak", "itemImpact" })
             Set(events, name, RuntimeManager.PathToEventReference("event:/" + name));
 
