@@ -151,7 +151,6 @@ public class Runner
         null => "null",
         Object o => o ? o.name : "null",
         string s => s,
-        IDictionary d => "{" + string.Join(", ", d.Keys.Cast<object>().Select(k => $"{Show(k)}: {Show(d[k])}")) + "}",
         IEnumerable e => "[" + string.Join(", ", e.Cast<object>().Select(Show)) + "]",
         _ => value.ToString()
     };

@@ -27,7 +27,7 @@ namespace Cinemachine
         {
             Camera main = Camera.main;
             if (main == null) return;
-            var body = GetComponentInChildren<CinemachineFramingTransposer>();
+            var body = GetCinemachineComponent(CinemachineCore.Stage.Body) as CinemachineFramingTransposer;
             Vector3 target = Follow ? Follow.position : transform.position;
             main.transform.rotation = transform.rotation;
             main.transform.position = target - transform.forward * (body ? body.m_CameraDistance : 0);

@@ -110,7 +110,10 @@ namespace Steamworks
         public static void CreateLobby(ELobbyType type, int maxMembers)
         {
             var lobby = new CSteamID(109775240000000000UL + (ulong)new Random().Next(1, int.MaxValue));
-            Write(lobby, new Dictionary<string, string> { ["members"] = SteamUser.GetSteamID().ToString(), ["max"] = maxMembers.ToString() });
+            Write(lobby, new Dictionary<string, string>
+            {
+                ["members"] = SteamUser.GetSteamID().ToString(), ["max"] = maxMembers.ToString(), ["created"] = DateTime.UtcNow.Ticks.ToString()
+            });
             SteamAPI.Post(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = lobby.m_SteamID });
             SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = lobby.m_SteamID, m_EChatRoomEnterResponse = 1 });
         }
@@ -152,8 +155,9 @@ namespace Steamworks
 
         /// <summary>The open lobby created last, or Nil.</summary>
         internal static CSteamID NewestLobby() => Directory.GetFiles(Folder, "lobby-*.txt")
-            .OrderBy(File.GetLastWriteTimeUtc).Select(f => new CSteamID(ulong.Parse(Path.GetFileNameWithoutExtension(f).Substring(6))))
-            .LastOrDefault();
+            .Select(f => new CSteamID(ulong.Parse(Path.GetFileNameWithoutExtension(f).Substring(6))))
+            .Select(id => (id, data: Read(id))).Where(l => l.data != null && Members(l.data).Count < int.Parse(l.data["max"]))
+            .OrderBy(l => long.Parse(l.data["created"])).Select(l => l.id).LastOrDefault();
 
         internal static CSteamID Owner(CSteamID lobby) =>
             Read(lobby) is { } data ? new CSteamID(ulong.Parse(Members(data)[0])) : CSteamID.Nil;

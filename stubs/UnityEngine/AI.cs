@@ -4,7 +4,7 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, stoppingDistance;
+        public float speed = 3.5f;
         private Vector3 target;
         private bool moving;
 
@@ -32,7 +32,7 @@ namespace UnityEngine.AI
                 transform.position += to / distance * Mathf.Clamp(step, 0, distance);
                 transform.rotation = Quaternion.LookRotation(to);
             }
-            if (distance - step <= stoppingDistance) moving = false;
+            if (distance <= step) moving = false;
         }
     }
 }

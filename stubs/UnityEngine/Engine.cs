@@ -33,8 +33,11 @@ namespace UnityEngine
             return go;
         }
 
+        private static long created;
+
         internal static void Created(GameObject go)
         {
+            go.order = ++created;
             if (!building) pending.Add(go);
         }
 
@@ -52,6 +55,7 @@ namespace UnityEngine
                 pending.Clear();
                 batch.RemoveAll(g => g.destroyed || g.transform.root.gameObject.isPrefab);
                 foreach (var g in batch) { g.alive = true; live.Add(g); }
+                live.Sort((a, b) => a.order.CompareTo(b.order));
                 foreach (var g in batch) if (g.activeInHierarchy) Wake(g, false);
             }
         }
@@ -105,27 +109,28 @@ namespace UnityEngine
 
         private static bool Doomed(Transform t) => t != null && (t.gameObject.doomed || Doomed(t.parent));
 
-        /// <summary>One frame of dt seconds: fixed updates and physics, Start, Update, coroutines,
+        /// <summary>One frame of dt seconds: Start, fixed updates and physics, Update, coroutines,
         /// LateUpdate, then destruction and scene loads.</summary>
         public static void Step(float dt)
         {
             WakePending();
             Input.BeginFrame();
-            fixedTime += dt;
-            while (fixedTime >= Time.fixedDeltaTime)
-            {
-                fixedTime -= Time.fixedDeltaTime;
-                Time.deltaTime = Time.fixedDeltaTime;
-                foreach (var b in Running()) Send(b, "FixedUpdate");
-                Physics.Simulate();
-            }
-            Time.time += dt;
             Time.deltaTime = dt;
             foreach (var b in Running().Where(b => !b.started).ToList())
             {
                 b.started = true;
                 Send(b, "Start");
             }
+            fixedTime += dt;
+            while (fixedTime >= Time.fixedDeltaTime)
+            {
+                fixedTime -= Time.fixedDeltaTime;
+                Time.deltaTime = Time.fixedDeltaTime;
+                foreach (var b in Running()) if (b.started) Send(b, "FixedUpdate");
+                Physics.Simulate();
+            }
+            Time.time += dt;
+            Time.deltaTime = dt;
             foreach (var b in Running()) if (b.started) Send(b, "Update");
             RunCoroutines();
             foreach (var b in Running()) if (b.started) Send(b, "LateUpdate");

@@ -57,6 +57,7 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
         internal bool active = true, keepOnLoad, isPrefab, alive;
+        internal long order;
         internal readonly List<Component> components = new List<Component>();
         public Transform transform { get; }
 
@@ -75,7 +76,7 @@ namespace UnityEngine
         {
             if (active == value) return;
             active = value;
-            if (value && alive) Engine.Wake(this);
+            if (value && alive && activeInHierarchy) Engine.Wake(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -150,8 +151,9 @@ namespace UnityEngine
             get => m_Enabled;
             set
             {
+                bool enabling = value && !m_Enabled;
                 m_Enabled = value;
-                if (value && awoken && gameObject.activeInHierarchy) Engine.Send(this, "OnEnable");
+                if (enabling && awoken && gameObject.activeInHierarchy) Engine.Send(this, "OnEnable");
             }
         }
     }

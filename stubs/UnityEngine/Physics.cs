@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force, Impulse }
 
     internal struct Box
     {
@@ -87,9 +87,7 @@ namespace UnityEngine
             velocity += mode switch
             {
                 ForceMode.Force => force / mass * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / mass,
-                _ => force
+                _ => force / mass
             };
         }
 
@@ -105,17 +103,13 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public ContactPoint[] contacts { get; internal set; }
         public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
-        public Rigidbody rigidbody => collider.attachedRigidbody;
     }
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
@@ -132,6 +126,7 @@ namespace UnityEngine
             var colliders = Live();
             var bodyOf = colliders.ToDictionary(c => c, c => c.attachedRigidbody);
             var solids = colliders.Where(c => !c.isTrigger && bodyOf[c] == null).ToList();
+            var own = colliders.Where(c => !c.isTrigger && bodyOf[c] != null).ToLookup(c => bodyOf[c]);
             foreach (var body in Engine.Find<Rigidbody>().ToList())
             {
                 if (body.isKinematic) continue;
@@ -139,8 +134,8 @@ namespace UnityEngine
                 if (body.useGravity) v.y -= 9.81f * dt;
                 v *= 1 / (1 + body.linearDamping * dt);
                 body.transform.position += v * dt;
-                foreach (var own in colliders.Where(c => !c.isTrigger && bodyOf[c] == body))
-                    foreach (var solid in solids) PushOut(body, own, solid, ref v);
+                foreach (var collider in own[body])
+                    foreach (var solid in solids) PushOut(body, collider, solid, ref v);
                 // As the engine puts bodies to sleep: slower than 0.1 m/s with no force on it, it rests.
                 if (!body.pushed && v.sqrMagnitude < 0.01f) v = Vector3.zero;
                 body.pushed = false;
@@ -179,7 +174,7 @@ namespace UnityEngine
                 {
                     Collider a = colliders[i], b = colliders[j];
                     Rigidbody ra = bodyOf[a], rb = bodyOf[b];
-                    if ((ra == null && rb == null) || ra == rb || !boxes[i].Touches(boxes[j], Touching)) continue;
+                    if (ra == rb || !boxes[i].Touches(boxes[j], Touching)) continue;
                     if (a.id > b.id) (a, b) = (b, a);
                     now[(long)a.id << 32 | (uint)b.id] = (a, b);
                 }
@@ -232,21 +227,20 @@ namespace UnityEngine
             if (direction == Vector3.zero) return false;
             bool found = false;
             foreach (var c in Live())
-                if (InMask(c, layerMask) && Slab(c.bounds, origin, direction, out float t, out Vector3 normal)
+                if (InMask(c, layerMask) && Slab(c.bounds, origin, direction, out float t)
                     && t <= maxDistance && (!found || t < hitInfo.distance))
                 {
                     found = true;
-                    hitInfo = new RaycastHit { point = origin + direction * t, normal = normal, distance = t, collider = c };
+                    hitInfo = new RaycastHit { point = origin + direction * t, distance = t, collider = c };
                 }
             return found;
         }
 
         private static float Axis(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
 
-        private static bool Slab(Box box, Vector3 o, Vector3 d, out float tmin, out Vector3 normal)
+        private static bool Slab(Box box, Vector3 o, Vector3 d, out float tmin)
         {
             tmin = 0;
-            normal = -d;
             float tmax = float.PositiveInfinity;
             for (int i = 0; i < 3; i++)
             {
@@ -258,11 +252,7 @@ namespace UnityEngine
                 }
                 float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > tmin)
-                {
-                    tmin = t1;
-                    normal = new Vector3(i == 0 ? -Math.Sign(di) : 0, i == 1 ? -Math.Sign(di) : 0, i == 2 ? -Math.Sign(di) : 0);
-                }
+                tmin = Math.Max(tmin, t1);
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
