@@ -21,7 +21,7 @@ public static class Weaving
     // Set while the network layer invokes a received call; the woven prologue consumes it.
     private static bool invoking;
 
-    public static bool Command(NetworkBehaviour nb, string method, bool requiresAuthority, object[] args)
+    public static bool Command(NetworkBehaviour nb, string method, object[] args)
     {
         if (Consume() || NetworkServer.active) return true;
         if (NetworkClient.active) NetworkClient.connection?.Send(Wire.Call(Msg.Command, nb, method, args));
@@ -150,12 +150,7 @@ public class SyncList<T> : SyncObject, IEnumerable<T>
     private readonly List<T> items = new();
 
     public int Count => items.Count;
-    public T this[int index] { get => items[index]; set => Change(Operation.OP_SET, index, value); }
     public void Add(T item) => Change(Operation.OP_ADD, items.Count, item);
-    public void RemoveAt(int index) => Change(Operation.OP_REMOVEAT, index, default);
-    public void Clear() => Change(Operation.OP_CLEAR, 0, default);
-
-    public bool Remove(T item) { int i = items.IndexOf(item); if (i >= 0) RemoveAt(i); return i >= 0; }
 
     public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -170,14 +165,8 @@ public class SyncList<T> : SyncObject, IEnumerable<T>
 
     internal override void Apply(Operation op, int index, object value)
     {
-        T item = value is T t ? t : default, old = default;
-        switch (op)
-        {
-            case Operation.OP_ADD: items.Add(item); break;
-            case Operation.OP_CLEAR: items.Clear(); break;
-            case Operation.OP_SET: old = items[index]; items[index] = item; break;
-            case Operation.OP_REMOVEAT: old = items[index]; items.RemoveAt(index); break;
-        }
-        Callback?.Invoke(op, index, old, item);
+        T item = value is T t ? t : default;
+        items.Add(item); // OP_ADD, the only change made
+        Callback?.Invoke(op, index, default, item);
     }
 }

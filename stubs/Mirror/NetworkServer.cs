@@ -56,7 +56,7 @@ public class NetworkConnection
     {
         if (tcp == null || closed || message == null) return;
         try { tcp.GetStream().Write(message); }
-        catch (Exception) { closed = true; }
+        catch (Exception) { Disconnect(); }
     }
 
     // Handles what has arrived; false once the connection is closed.
@@ -100,8 +100,9 @@ public static class NetworkServer
         if (!active) return;
         active = false;
         listener.Stop();
+        while (accepted.TryDequeue(out TcpClient tcp)) tcp.Close();
         foreach (var c in connections.Values) c.Disconnect();
-        foreach (var id in spawned.Values) if (id && id.sceneIndex < 0) Object.Destroy(id.gameObject);
+        DestroyPrefabs(spawned);
         spawned.Clear();
         connections.Clear();
         sceneName = loading = null;
@@ -170,7 +171,7 @@ public static class NetworkServer
             var c = new NetworkConnectionToClient { connectionId = nextConnectionId++ };
             c.Open(tcp);
             connections[c.connectionId] = c;
-            c.Send(Wire.Pack(Msg.Scene, w => w.Write(sceneName ?? SceneManager.GetActiveScene().path)));
+            c.Send(Wire.Pack(Msg.Scene, w => w.Write(CurrentScene)));
             Engine.Invoke(() => NetworkManager.current.OnServerConnect(c));
         }
         foreach (var c in connections.Values.ToList())
@@ -180,11 +181,26 @@ public static class NetworkServer
             Engine.Invoke(() => NetworkManager.current.OnServerDisconnect(c));
         }
         Flush();
-        if (Time.time < nextMove) return;
-        nextMove = Time.time + 0.05f;
-        foreach (var id in spawned.Values)
+        SendMoves(ref nextMove, spawned.Values, (id, m) => Broadcast(m, id.connectionToClient));
+    }
+
+    // The scene the server is in or loading: the one clients must be ready for.
+    private static string CurrentScene => sceneName ?? SceneManager.GetActiveScene().path;
+
+    // Destroys the spawned objects that are not scene objects.
+    internal static void DestroyPrefabs(Dictionary<uint, NetworkIdentity> of)
+    {
+        foreach (var id in of.Values) if (id && id.sceneIndex < 0) Object.Destroy(id.gameObject);
+    }
+
+    // Every 0.05 s, sends the pose of each of the objects' NetworkTransforms that moved.
+    internal static void SendMoves(ref float next, IEnumerable<NetworkIdentity> ids, Action<NetworkIdentity, byte[]> send)
+    {
+        if (Time.time < next) return;
+        next = Time.time + 0.05f;
+        foreach (var id in ids)
             for (int i = 0; id && i < id.behaviours.Length; i++)
-                if (id.behaviours[i] is NetworkTransform t && t.Moved()) Broadcast(Wire.Move(id, i), id.connectionToClient);
+                if (id.behaviours[i] is NetworkTransform t && t.Moved()) send(id, Wire.Move(id, i));
     }
 
     private static void Handle(NetworkConnectionToClient c, BinaryReader r)
@@ -192,6 +208,7 @@ public static class NetworkServer
         var type = (Msg)r.ReadByte();
         if (type == Msg.Ready)
         {
+            if (r.ReadString() != CurrentScene) return; // ready for a scene the server has left
             Flush(); // pending changes go to the others; this one gets the current state
             c.isReady = true;
             c.Send(Wire.Spawn(spawned.Values.Where(i => i).OrderBy(i => i.netId).ToList(), c));
@@ -255,7 +272,7 @@ public static class NetworkClient
     {
         if (connection == null || connection.isReady) return;
         connection.isReady = true;
-        connection.Send(Wire.Pack(Msg.Ready, w => { }));
+        connection.Send(Wire.Pack(Msg.Ready, w => w.Write(SceneManager.GetActiveScene().path)));
     }
 
     internal static void Forget(NetworkIdentity id)
@@ -268,8 +285,7 @@ public static class NetworkClient
     internal static void Stop()
     {
         if (!active) return;
-        if (!NetworkServer.active)
-            foreach (var id in spawned.Values) if (id && id.sceneIndex < 0) Object.Destroy(id.gameObject);
+        if (!NetworkServer.active) NetworkServer.DestroyPrefabs(spawned);
         connection?.Disconnect();
         active = false;
         Engine.Invoke(NetworkManager.current.OnClientDisconnect);
@@ -280,11 +296,7 @@ public static class NetworkClient
     internal static void Update()
     {
         if (!connection.Receive(Handle)) { Stop(); return; }
-        if (Time.time < nextMove) return;
-        nextMove = Time.time + 0.05f;
-        foreach (var id in spawned.Values)
-            for (int i = 0; id && id.isLocalPlayer && i < id.behaviours.Length; i++)
-                if (id.behaviours[i] is NetworkTransform t && t.Moved()) connection.Send(Wire.Move(id, i));
+        NetworkServer.SendMoves(ref nextMove, new[] { localPlayer }, (id, m) => connection.Send(m));
     }
 
     private static void Handle(BinaryReader r)

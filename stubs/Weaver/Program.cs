@@ -44,7 +44,7 @@ static class Program
             var weaving = new TypeReference("Mirror", "Weaving", module, stubs);
             var networkBehaviour = new TypeReference("Mirror", "NetworkBehaviour", module, stubs);
             var objects = new ArrayType(module.TypeSystem.Object);
-            command = Hook(module, weaving, "Command", networkBehaviour, module.TypeSystem.String, module.TypeSystem.Boolean, objects);
+            command = Hook(module, weaving, "Command", networkBehaviour, module.TypeSystem.String, objects);
             clientRpc = Hook(module, weaving, "ClientRpc", networkBehaviour, module.TypeSystem.String, objects);
             server = Hook(module, weaving, "Server", module.TypeSystem.String);
 
@@ -102,11 +102,8 @@ static class Program
         Instruction first = body.Instructions[0];
         if (commandAttribute != null)
         {
-            bool requiresAuthority = commandAttribute.Properties.Concat(commandAttribute.Fields)
-                .Where(a => a.Name == "requiresAuthority").Select(a => (bool)a.Argument.Value).DefaultIfEmpty(true).First();
             il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
             il.InsertBefore(first, il.Create(OpCodes.Ldstr, method.Name));
-            il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, requiresAuthority ? 1 : 0));
             LoadArguments(method, il, first);
             il.InsertBefore(first, il.Create(OpCodes.Call, command));
         }
@@ -152,16 +149,7 @@ static class Program
         TypeReference type = method.ReturnType;
         if (type.MetadataType == MetadataType.Void)
             return;
-        if (type.MetadataType == MetadataType.Boolean || type.MetadataType == MetadataType.Int32
-            || type is TypeDefinition { IsEnum: true })
-        {
-            il.InsertBefore(before, il.Create(OpCodes.Ldc_I4_0));
-        }
-        else if (type.MetadataType == MetadataType.Single)
-        {
-            il.InsertBefore(before, il.Create(OpCodes.Ldc_R4, 0f));
-        }
-        else if (type.IsValueType || type.IsGenericParameter)
+        if (type.IsValueType || type.IsGenericParameter)
         {
             var local = new VariableDefinition(type);
             method.Body.Variables.Add(local);
