@@ -26,12 +26,7 @@ namespace UnityEngine
         public static void RegisterScene(string path, Action build) => scenes[path] = build;
 
         /// <summary>A template outside every scene, never started or found.</summary>
-        public static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name) { isPrefab = true };
-            pending.Remove(go);
-            return go;
-        }
+        public static GameObject Prefab(string name) => new GameObject(name) { isPrefab = true };
 
         private static long created;
 
@@ -178,17 +173,16 @@ namespace UnityEngine
         }
 
         /// <summary>Destroys every live object not kept by DontDestroyOnLoad (a scene load).</summary>
-        internal static void ClearScene()
+        internal static void ClearScene(bool keptToo = false)
         {
             foreach (var g in live.Concat(pending).ToList())
-                if (g.transform.parent == null && !g.keepOnLoad) DestroyNow(g);
+                if (g.transform.parent == null && (keptToo || !g.keepOnLoad)) DestroyNow(g);
         }
 
         /// <summary>Destroys every object, kept ones included: a fresh world for the next test.</summary>
         public static void Reset()
         {
-            foreach (var g in live.Concat(pending).ToList())
-                if (g.transform.parent == null) DestroyNow(g);
+            ClearScene(keptToo: true);
             coroutines.Clear();
             toDestroy.Clear();
             Input.Clear();
