@@ -400,6 +400,11 @@ public class PlayerController : NetworkBehaviour
             _isCrouching = Input.GetKey(KeyCode.LeftShift);
             _isAiming = Input.GetKey(KeyCode.Mouse1);
         }
+        else
+        {
+            _horizontalInput = 0;
+            _verticalInput = 0;
+        }
     }
 
     private void MovePlayer()

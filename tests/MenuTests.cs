@@ -37,13 +37,20 @@ public class PauseMenuTests
     public void PauseMenuTogglesSwapsPanelsAndDisconnectsTheHost()
     {
         using var world = new World();
-        world.Run("click HostButton", "wait 9", "press Escape");
+        world.Run("click HostButton", "wait 9", "hold W 0.6", "wait 0.3", "press Escape", "wait 1");
         var canvas = world.Player.GetComponentInChildren<PauseMenu>().canvas.gameObject;
         Assert.True(canvas.activeSelf);
         Assert.False(world.Player.GetComponent<PlayerController>().canMove);
+        Vector3 paused = world.Player.transform.position;
+        int footsteps = world.Count("playerFootsteps");
+        world.Run("wait 1");
+        Assert.True(Vector3.Distance(paused, world.Player.transform.position) < 0.05f);
+        Assert.Equal(footsteps, world.Count("playerFootsteps"));
         world.Run("click ResumeButton");
         Assert.False(canvas.activeSelf);
         Assert.True(world.Player.GetComponent<PlayerController>().canMove);
+        world.Run("hold W 0.6", "wait 0.6");
+        Assert.True(world.Player.transform.position.z > paused.z + 1);
 
         world.Run("press Escape", "click AudioButton");
         Assert.False(GameObjectNamed("PausePanel").activeSelf);
