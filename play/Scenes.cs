@@ -28,7 +28,7 @@ public static class Scenes
         _testItem = SmallItemPrefab("TestItem", Interactable);
         _key = SmallItemPrefab("Key", KeyItem);
         _key.AddComponent<Key>();
-        _gameStateManager = Prefab("GameStateManager");
+        _gameStateManager = Engine.Prefab("GameStateManager");
         _gameStateManager.AddComponent<NetworkIdentity>();
         _gameStateManager.AddComponent<GameStateManager>();
         _player = PlayerPrefab();
@@ -37,8 +37,6 @@ public static class Scenes
         Engine.RegisterScene(Lobby, BuildLobby);
         Engine.RegisterScene(Game, BuildGame);
     }
-
-    private static GameObject Prefab(string name) => Engine.Prefab(name);
 
     private static Button ButtonObj(string name, Transform parent, System.Action call)
     {
@@ -118,7 +116,7 @@ public static class Scenes
 
     private static GameObject PlayerPrefab()
     {
-        var root = Prefab("Player");
+        var root = Engine.Prefab("Player");
         root.layer = Player;
         root.AddComponent<NetworkIdentity>();
         root.AddComponent<NetworkTransform>();
@@ -206,7 +204,7 @@ public static class Scenes
 
     private static GameObject SmallItemPrefab(string name, int layer)
     {
-        var item = Prefab(name);
+        var item = Engine.Prefab(name);
         Configure(item, layer, 0.4f, 1);
         Add<SmallItem>(item, ("durability", 3), ("IdentifierName", name), ("hitForce", 2f), ("worldLayerMask", Mask(World, Wall)),
             ("enemyMask", Mask(Enemy)), ("playerRagdollMask", Mask(PlayerRagdoll)));
@@ -226,7 +224,7 @@ public static class Scenes
 
     private static GameObject EnemyPrefab()
     {
-        var root = Prefab("Enemy");
+        var root = Engine.Prefab("Enemy");
         root.AddComponent<NetworkIdentity>();
         root.AddComponent<NetworkTransform>();
         Add<NavMeshAgent>(root, ("speed", 2f));
