@@ -31,6 +31,8 @@ public class CameraMovement : NetworkBehaviour
 
     private void Update()
     {
+        if (!isLocalPlayer) return;
+
         if (canZoom)
             HandleCameraZoom();
         if (canRotate)

@@ -168,11 +168,11 @@ public class CustomNetworkManager : NetworkManager
     {
         if (conn != null && conn.isReady)
         {
-            Debug.Log($"Disconnecting client: {conn.identity.netId}...");
+            Debug.Log($"Disconnecting client: {conn.identity?.netId}...");
             conn.Disconnect();
             
             
-            if (conn.identity.isLocalPlayer)
+            if (conn.identity != null && conn.identity.isLocalPlayer)
             {
                 _steamScript?.LeaveLobby();
             }

@@ -229,7 +229,7 @@ public class EnemyAI : NetworkBehaviour
         _agent.SetDestination(_noiseListener.lastHeardPosition);
         while (CurrentState == EnemyState.Investigate)
         {
-            if (_agent.remainingDistance < 0.5f)
+            if (!_agent.pathPending && _agent.remainingDistance < 0.5f)
                 TransitionToState(EnemyState.Patrol);
             CheckForTarget();
             yield return null;

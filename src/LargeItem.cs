@@ -78,7 +78,7 @@ public class LargeItem : Item
             EnemyAI enemyAI = collider.gameObject.GetComponentInParent<EnemyAI>();
             enemyAI.CmdTriggerRagdoll();
             
-            collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition(collisionPoint * hitForce * 4f, collisionPoint, ForceMode.Impulse);
+            collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition((collisionPoint - transform.position).normalized * hitForce * 4f, collisionPoint, ForceMode.Impulse);
             CmdChangeIsInMotion(false);
             
             //everytime it hits a player / enemy -> damage
@@ -91,7 +91,7 @@ public class LargeItem : Item
             {
                 collider.gameObject.GetComponentInParent<PlayerRagdoll>().CmdEnableRagdoll();
             
-                collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition(collisionPoint * hitForce, collisionPoint, ForceMode.Impulse);
+                collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition((collisionPoint - transform.position).normalized * hitForce, collisionPoint, ForceMode.Impulse);
                 CmdChangeIsInMotion(false);
             
                 //everytime it hits a player / enemy -> damage

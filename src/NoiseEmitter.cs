@@ -14,13 +14,13 @@ public class NoiseEmitter : NetworkBehaviour
         if(!isLocalPlayer) return;
 
         CmdEmitSound(noiseAmount);
-        StartCoroutine(HoldCurrentNoise(NOISE_HOLD_DURATION));
     }
 
     [Command]
     private void CmdEmitSound(float noiseAmount)
     {
         currentNoise = noiseAmount; //used by traps to check if player is too loud
+        StartCoroutine(HoldCurrentNoise(NOISE_HOLD_DURATION));
         
         Collider[] colliders = Physics.OverlapSphere(transform.position , currentNoise);
 

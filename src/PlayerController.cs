@@ -413,7 +413,7 @@ public class PlayerController : NetworkBehaviour
         _rb.AddForce(_moveDirection.normalized * (_currentSpeed * 10f), ForceMode.Force);
 
         Vector3 planedSpeed = new Vector3(_rb.linearVelocity.x, 0f, _rb.linearVelocity.z);
-        _normalizedMoveSpeed = Mathf.Clamp01(planedSpeed.magnitude / _currentSpeed);
+        _normalizedMoveSpeed = _currentSpeed > 0 ? Mathf.Clamp01(planedSpeed.magnitude / _currentSpeed) : 0;
         
         _anim.SetFloat("MoveSpeed", _normalizedMoveSpeed);
     }

@@ -75,7 +75,7 @@ public class PlayerDragController : NetworkBehaviour
         {
             if (draggableGameObject == null)
             {
-                return;
+                continue;
             }
 
             Rigidbody draggableRigidbody = draggableGameObject.GetComponent<Rigidbody>();
@@ -109,7 +109,7 @@ public class PlayerDragController : NetworkBehaviour
         {
             // Calculate index for each object's end position
             int currentIndex = 1 + i * pointsPerObject;
-            positions[currentIndex] = _currentDraggedObjects[i].transform.position;
+            positions[currentIndex] = _currentDraggedObjects[i] != null ? _currentDraggedObjects[i].transform.position : positions[0];
             // Return to the start position before the next object
             positions[currentIndex + 1] = positions[0];
         }
@@ -121,6 +121,7 @@ public class PlayerDragController : NetworkBehaviour
     [Command(requiresAuthority = false)]
     private void CmdAttachObject(GameObject draggableGameObject)
     {
+        if (_currentDraggedObjects.Contains(draggableGameObject)) return;
         _currentDraggedObjects.Add(draggableGameObject);
         RpcUpdateDraggedObjects(_currentDraggedObjects);
     }

@@ -54,7 +54,8 @@ public class PlayerNetwork : NetworkBehaviour
     [Server]
     public void OnServerSceneLoaded()
     {
-        CmdSetReady(false);
+        isReady = false;
+        CustomNetworkManager.Instance.SetPlayerReady(connectionToClient, false);
         Debug.Log("Reset player ready state");
     }
 

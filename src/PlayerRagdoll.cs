@@ -169,6 +169,11 @@ public class PlayerRagdoll : NetworkBehaviour
     private void DisableRagdoll()
     {
         isKnockedDown = false;
+
+        foreach (Rigidbody rigidbody in ragdollRigidbodies)
+        {
+            rigidbody.isKinematic = true;
+        }
     }
 
     private IEnumerator GetUpAfterDelay()
@@ -198,7 +203,7 @@ public class PlayerRagdoll : NetworkBehaviour
 
         hipsBone.position = originalHipsPosition;
 
-        AlignMainTransformToRagdollPosition(originalHipsPosition);
+        AlignMainTransformToRagdollPosition(transform.position);
     }
 
     private void AlignMainTransformToRagdollPosition(Vector3 hipPosition)

@@ -43,7 +43,7 @@ public class SmallItem : Item
             EnemyAI enemyAI = collider.gameObject.GetComponentInParent<EnemyAI>();
             enemyAI.CmdTriggerRagdoll();
             
-            collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition(collisionPoint * hitForce * 4f, collisionPoint, ForceMode.Impulse);
+            collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition((collisionPoint - transform.position).normalized * hitForce * 4f, collisionPoint, ForceMode.Impulse);
             CmdChangeIsInMotion(false);
             
             //everytime it hits a player / enemy -> damage
@@ -56,7 +56,7 @@ public class SmallItem : Item
             {
                 collider.gameObject.GetComponentInParent<PlayerRagdoll>().CmdEnableRagdoll();
             
-                collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition(collisionPoint * hitForce, collisionPoint, ForceMode.Impulse);
+                collider.gameObject.GetComponent<Rigidbody>().AddForceAtPosition((collisionPoint - transform.position).normalized * hitForce, collisionPoint, ForceMode.Impulse);
                 CmdChangeIsInMotion(false);
             
                 //everytime it hits a player / enemy -> damage

@@ -44,6 +44,17 @@ public class NetworkTests : IDisposable
         _host.Send("dump");
         _host.Expect("Player(Clone)/PauseMenu", 3);
         Assert.DoesNotContain("Client was disconnected", _host.Output);
+
+        // The friend comes back while the host plays alone, so it has no player when the host disconnects.
+        _host.Send("press Y");
+        _host.Expect("Spawned 2 enemies in the scene.");
+        _friend.Send("invite");
+        _host.Expect("Skipping spawn player.", 2);
+        _friend.Expect("[FMOD] play event:/enemyFootsteps");
+        _host.Send("press Escape");
+        _host.Send("click DisconnectButton");
+        _friend.Expect("Client was disconnected", 2);
+        Assert.DoesNotContain("Exception", _host.Output);
     }
 
     [Fact]

@@ -28,6 +28,17 @@ public class PlayerTests
     private static Transform Model(World world) => world.Player.GetComponentInChildren<PlayerRagdoll>().transform;
     private static bool Shown(Component c) => c.GetComponent<Renderer>().enabled;
 
+    /// <summary>The hips of a second player's ragdoll, loose and held in the air wherever they are put.</summary>
+    private static Rigidbody RagdollHips(World world)
+    {
+        var other = Object.Instantiate(CustomNetworkManager.Instance.playerPrefab);
+        NetworkServer.Spawn(other);
+        world.Run("wait 0.1");
+        var bodies = other.GetComponentInChildren<PlayerRagdoll>().ragdollRigidbodies;
+        foreach (var body in bodies) (body.useGravity, body.linearVelocity) = (false, Vector3.zero);
+        return bodies[0];
+    }
+
     [Fact] // Job 5
     public void TheTouchedRoomIsShownWithWhatIsInsideAndTheOthersHidden()
     {
@@ -102,11 +113,15 @@ public class PlayerTests
         var orientation = world.Player.transform.GetChild(0);
         var camera = rig.GetComponentInChildren<CinemachineVirtualCamera>();
         var framing = camera.GetComponent<CinemachineFramingTransposer>();
+        var other = Object.Instantiate(CustomNetworkManager.Instance.playerPrefab);
+        NetworkServer.Spawn(other);
+        var otherRig = other.GetComponentInChildren<CameraMovement>().transform;
         Assert.True(camera.enabled);
 
         world.Run("hold Q 1", "wait 1");
         Assert.True(rig.forward.x > 0.99f);
         Assert.True(orientation.forward.x > 0.99f);
+        Assert.Equal(Vector3.forward, otherRig.forward);
         world.Run("hold E 0.5", "wait 0.5");
         Assert.InRange(orientation.forward.z, 0.65f, 0.76f);
         Assert.Equal(rig.forward.x, orientation.forward.x, 3);
@@ -115,6 +130,7 @@ public class PlayerTests
         Assert.Equal(7f, framing.m_CameraDistance, 3);
         world.Run("scroll -0.4");
         Assert.Equal(9f, framing.m_CameraDistance, 3);
+        Assert.Equal(12f, otherRig.GetComponentInChildren<CinemachineFramingTransposer>().m_CameraDistance);
     }
 
     [Fact] // Job 8
@@ -170,6 +186,12 @@ public class PlayerTests
         Assert.Contains("[FMOD] play event:/crateBreak", world.Log);
         Assert.Equal(items, World.FindAll<SmallItem>().Length);
         Assert.Empty(inventory);
+
+        // Behind the world's origin, a ragdoll in the way is pushed along the throw, not towards the origin.
+        var hips = RagdollHips(world);
+        hips.transform.position = new Vector3(-0.1f, 1.45f, -1.2f);
+        world.Run("press Space", "wait 0.1", "hold Mouse1 1", "wait 0.3", Throw, "wait 0.5");
+        Assert.True(hips.linearVelocity.z > 1);
     }
 
     [Fact] // Job 10
@@ -180,9 +202,13 @@ public class PlayerTests
         var crate = World.Find<LargeItem>();
         crate.durability = 1;
         int items = World.FindAll<SmallItem>().Length;
+        var hips = RagdollHips(world);
         world.Run("hold D 0.4", "wait 0.6", "mouse 1900 540", "hold Mouse1 2", "wait 0.3", "press Space", "wait 0.42");
         Assert.True(crate.isInMotion && crate.GetComponent<Rigidbody>().linearVelocity.x > 1);
         Assert.True(Model(world).GetComponent<PlayerThrowing>().isOnCooldown);
+        hips.transform.position = crate.transform.position + new Vector3(0.8f, 0.3f, 0);
+        world.Run("wait 0.1");
+        Assert.True(hips.linearVelocity.x > System.Math.Abs(hips.linearVelocity.z)); // along the kick, whatever the map position
         world.Run("wait 1");
         Assert.True(crate == null);
         Assert.Contains("[FMOD] play event:/crateBreak", world.Log);
@@ -229,15 +255,17 @@ public class PlayerTests
         using var world = Dungeon();
         var controller = world.Player.GetComponent<PlayerController>();
         var ragdoll = Model(world).GetComponent<PlayerRagdoll>();
-        // The stand-up after spawning leaves the bones loose; make them still to see R loosen them.
-        foreach (var body in ragdoll.ragdollRigidbodies) body.isKinematic = true;
+        Assert.All(ragdoll.ragdollRigidbodies, b => Assert.True(b.isKinematic));
         world.Run("press R", "wait 4.9");
         Assert.Equal(ActionState.Ragdoll, controller.CurrentActionState);
         Assert.False(controller.canMove || ragdoll.GetComponent<Animator>().enabled);
         Assert.All(ragdoll.ragdollRigidbodies, b => Assert.False(b.isKinematic));
+        Assert.Equal(0f, ragdoll.GetComponent<Animator>().GetFloat("MoveSpeed"));
         world.Run("wait 0.2");
         Assert.Equal(ActionState.StandUp, controller.CurrentActionState);
         Assert.True(ragdoll.GetComponent<Animator>().enabled);
+        Assert.All(ragdoll.ragdollRigidbodies, b => Assert.True(b.isKinematic));
+        Assert.InRange(world.Player.transform.position.y, -0.01f, 0.05f); // on the floor, not at the fallen hips' height
         world.Run("wait 1.5");
         Assert.Equal(ActionState.Idle, controller.CurrentActionState);
         Assert.True(controller.canMove);

@@ -10,6 +10,8 @@ namespace UnityEngine.AI
 
         public Vector3 destination { get => target; set => SetDestination(value); }
         public bool hasPath => moving;
+        /// <summary>Paths are found at once, so none is ever pending.</summary>
+        public bool pathPending => false;
         public float remainingDistance => moving ? Flat(target - transform.position).magnitude : 0;
 
         /// <summary>Kept even while disabled (then it answers false), and walked to once enabled.</summary>
