@@ -51,6 +51,7 @@ public class PlayerThrowing : NetworkBehaviour
     {
     }
     
+    [Command]
     public void ThrowSmallObjectFromAnim()
     {
         if (_inventory.GetFirstGameObjectInInventory() == null) return;

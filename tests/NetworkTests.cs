@@ -69,9 +69,14 @@ public class NetworkTests : IDisposable
         _friend.Expect("[FMOD] event:/dungeonAmbience start");
         _friend.Expect("[FMOD] play event:/enemyFootsteps");
         _friend.Send("wait 10");
+        foreach (var line in new[] { "press Space", "wait 0.5", "hold Mouse1 2", "wait 0.5", "press Mouse0", "wait 2" }) _friend.Send(line);
         _friend.Send("hold W 1");
         _friend.Expect("[FMOD] play event:/playerFootsteps", 1, 30);
         _host.Expect("[FMOD] play event:/playerFootsteps");
+        // The friend's throw spawns the item it picked up on the server, where its inventory is kept.
+        _friend.Expect("[FMOD] play event:/itemPickUp");
+        _host.Send("dump");
+        _host.Expect("TestItem(Clone)");
 
         _host.Send("press Escape");
         _host.Send("click DisconnectButton");
