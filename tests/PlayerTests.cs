@@ -28,11 +28,18 @@ public class PlayerTests
     private static Transform Model(World world) => world.Player.GetComponentInChildren<PlayerRagdoll>().transform;
     private static bool Shown(Component c) => c.GetComponent<Renderer>().enabled;
 
-    /// <summary>The hips of a second player's ragdoll, loose and held in the air wherever they are put.</summary>
-    private static Rigidbody RagdollHips(World world)
+    /// <summary>A second player, spawned on the server with no client of its own.</summary>
+    private static GameObject OtherPlayer()
     {
         var other = Object.Instantiate(CustomNetworkManager.Instance.playerPrefab);
         NetworkServer.Spawn(other);
+        return other;
+    }
+
+    /// <summary>The hips of a second player's ragdoll, loose and held in the air wherever they are put.</summary>
+    private static Rigidbody RagdollHips(World world)
+    {
+        var other = OtherPlayer();
         world.Run("wait 0.1");
         var bodies = other.GetComponentInChildren<PlayerRagdoll>().ragdollRigidbodies;
         foreach (var body in bodies) (body.useGravity, body.linearVelocity) = (false, Vector3.zero);
@@ -113,8 +120,7 @@ public class PlayerTests
         var orientation = world.Player.transform.GetChild(0);
         var camera = rig.GetComponentInChildren<CinemachineVirtualCamera>();
         var framing = camera.GetComponent<CinemachineFramingTransposer>();
-        var other = Object.Instantiate(CustomNetworkManager.Instance.playerPrefab);
-        NetworkServer.Spawn(other);
+        var other = OtherPlayer();
         var otherRig = other.GetComponentInChildren<CameraMovement>().transform;
         Assert.True(camera.enabled);
 
@@ -288,8 +294,7 @@ public class PlayerTests
     public void OnlyTheLocalPlayerListens()
     {
         using var world = Lobby();
-        var other = Object.Instantiate(CustomNetworkManager.Instance.playerPrefab);
-        NetworkServer.Spawn(other);
+        var other = OtherPlayer();
         world.Run("wait 0.1");
         Assert.True(world.Player.GetComponent<StudioListener>().enabled);
         Assert.False(other.GetComponent<StudioListener>().enabled);
