@@ -68,8 +68,8 @@ public class NetworkTests : IDisposable
         _host.Expect("Spawned 2 enemies in the scene.");
         _friend.Expect("[FMOD] event:/dungeonAmbience start");
         _friend.Expect("[FMOD] play event:/enemyFootsteps");
-        _friend.Send("wait 10");
-        foreach (var line in new[] { "press Space", "wait 0.5", "hold Mouse1 2", "wait 0.5", "press Mouse0", "wait 2" }) _friend.Send(line);
+        _friend.Send("wait 8");
+        foreach (var line in new[] { "press Space", "wait 0.1", "hold Mouse1 1", "wait 0.3", "press Mouse0", "wait 1.2" }) _friend.Send(line);
         _friend.Send("hold W 1");
         _friend.Expect("[FMOD] play event:/playerFootsteps", 1, 30);
         _host.Expect("[FMOD] play event:/playerFootsteps");
