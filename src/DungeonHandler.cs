@@ -82,11 +82,11 @@ public class DungeonHandler : NetworkBehaviour
         }
     }
 
-    public void HideAllButCurrentRooms(List<RoomHandler> roomsToHide)
+    public void HideAllButCurrentRooms(List<RoomHandler> currentRooms)
     {
         foreach (RoomHandler room in syncedRooms)
         {
-            if (!roomsToHide.Contains(room))
+            if (!currentRooms.Contains(room))
                 room.HideRoom();
         }            
     }

@@ -29,11 +29,11 @@ public class Inventory : NetworkBehaviour
 
         if (itemInfo != null)
         {
-            GameObject inventoryItemverison = CompareWorldItemToPrefabs(itemInfo);
+            GameObject inventoryItemVersion = CompareWorldItemToPrefabs(itemInfo);
 
-            if (inventoryItemverison)
+            if (inventoryItemVersion)
             {
-                inventory.Add(new (inventoryItemverison, itemInfo.durability));
+                inventory.Add(new (inventoryItemVersion, itemInfo.durability));
                 NetworkServer.Destroy(worldItem);
                 Destroy(worldItem);
             }

@@ -206,9 +206,9 @@ public class PlayerRagdoll : NetworkBehaviour
         AlignMainTransformToRagdollPosition(transform.position);
     }
 
-    private void AlignMainTransformToRagdollPosition(Vector3 hipPosition)
+    private void AlignMainTransformToRagdollPosition(Vector3 ragdollPosition)
     {
-        transform.parent.position = hipPosition;
+        transform.parent.position = ragdollPosition;
         transform.position = transform.parent.position;
     }
 
