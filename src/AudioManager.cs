@@ -32,9 +32,9 @@ public class AudioManager : MonoBehaviour
 
         DontDestroyOnLoad(gameObject);
         
-        masterBus = FMODUnity.RuntimeManager.GetBus("bus:/");
-        ambienceBus = FMODUnity.RuntimeManager.GetBus("bus:/Ambience");
-        sfxBus = FMODUnity.RuntimeManager.GetBus("bus:/SFX");
+        masterBus = RuntimeManager.GetBus("bus:/");
+        ambienceBus = RuntimeManager.GetBus("bus:/Ambience");
+        sfxBus = RuntimeManager.GetBus("bus:/SFX");
     }
 
     private void Update()
@@ -54,10 +54,9 @@ public class AudioManager : MonoBehaviour
         RuntimeManager.PlayOneShot(eventGuid, worldPos);
     }
 
-    public FMOD.Studio.EventInstance CreateEventInstance(EventReference eventReference)
+    public EventInstance CreateEventInstance(EventReference eventReference)
     {
-        FMOD.Studio.EventInstance eventInstance = RuntimeManager.CreateInstance(eventReference);
-        return eventInstance;
+        return RuntimeManager.CreateInstance(eventReference);
     }
 
     public void InitializeAmbience(EventReference ambienceEventReference)
@@ -70,7 +69,7 @@ public class AudioManager : MonoBehaviour
     {
         if (_ambienceEventInstance.isValid())
         {
-            _ambienceEventInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _ambienceEventInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _ambienceEventInstance.release();
             _ambienceEventInstance.clearHandle();
         }

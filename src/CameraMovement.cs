@@ -59,8 +59,8 @@ public class CameraMovement : NetworkBehaviour
 
     private void HandleCameraZoom()
     {
-        if(_componentBase is CinemachineFramingTransposer)
-            ( _componentBase as CinemachineFramingTransposer).m_CameraDistance +=
+        if(_componentBase is CinemachineFramingTransposer framingTransposer)
+            framingTransposer.m_CameraDistance +=
                 Input.GetAxis("Mouse ScrollWheel") * -zoomSpeed;
     }
 }

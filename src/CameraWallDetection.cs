@@ -19,7 +19,6 @@ public class CameraWallDetection : MonoBehaviour
             return;
 
         Vector3 toPlayer = player.position - Camera.main.transform.position;
-        Vector3 camForward = Camera.main.transform.forward;
         float distanceToPlayer = toPlayer.magnitude;
 
         Physics.Raycast(Camera.main.transform.position, toPlayer.normalized, out RaycastHit hit, distanceToPlayer, wallLayer);

@@ -55,7 +55,7 @@ public class EnemyAnimationEvents : MonoBehaviour
 
     private void PlayFootstepSound()
     {
-            // Play the enemy's footstep sounds
-    AudioManager.Instance.PlayOneShot(FMODEvents.Instance.enemyFootsteps, this.transform.position);
+        // Play the enemy's footstep sounds
+        AudioManager.Instance.PlayOneShot(FMODEvents.Instance.enemyFootsteps, transform.position);
     }
 }

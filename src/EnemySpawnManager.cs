@@ -24,14 +24,7 @@ public class EnemySpawnManager : NetworkBehaviour
     [Server]
     private int DetermineEnemyCount(int roomCount) // Determine the amount of enemies being spawned.
     {
-        int enemyCount;
-        
-        int halfRoomCount = roomCount / 2;
-        int remainder = roomCount % 2;
-
-        enemyCount = halfRoomCount;
-        
-        return enemyCount;
+        return roomCount / 2;
     }
 
     [Server]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -10,7 +11,7 @@ public class Inventory : NetworkBehaviour
     
 
     [Header("Inventory Information")]
-    public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>> inventory = new ();
+    public List<KeyValuePair<GameObject, int>> inventory = new ();
     [SerializeField] private int maxInventorySlots = 4;
 
 

@@ -1,8 +1,8 @@
+using System.Collections;
 using Cinemachine;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
-using Quaternion = UnityEngine.Quaternion;
 
 public class PlayerController : NetworkBehaviour
 {
@@ -217,7 +217,7 @@ public class PlayerController : NetworkBehaviour
 
 
 
-    private System.Collections.IEnumerator StandingState()
+    private IEnumerator StandingState()
     {
         //ENTER
         _anim.SetBool("isCrouching", false);
@@ -237,7 +237,7 @@ public class PlayerController : NetworkBehaviour
         }
     }
 
-    private System.Collections.IEnumerator CrouchingState()
+    private IEnumerator CrouchingState()
     {
         //ENTER
         _anim.SetBool("isCrouching", true);
@@ -259,7 +259,7 @@ public class PlayerController : NetworkBehaviour
     }
 
 
-    private System.Collections.IEnumerator FreeState()
+    private IEnumerator FreeState()
     {
         //ENTER
         _anim.SetBool("isAiming", false);
@@ -276,7 +276,7 @@ public class PlayerController : NetworkBehaviour
         }
     }
     
-    private System.Collections.IEnumerator AimingState()
+    private IEnumerator AimingState()
     {
         //ENTER
         _anim.SetBool("isAiming", true);
@@ -296,7 +296,7 @@ public class PlayerController : NetworkBehaviour
     }
 
 
-    private System.Collections.IEnumerator ActionIdleState()
+    private IEnumerator ActionIdleState()
     {
         canMove = true;
         _currentSpeed = CurrentPostureState == PostureState.Standing ? walkSpeed : crouchSpeed;
@@ -330,7 +330,7 @@ public class PlayerController : NetworkBehaviour
         
     }
 
-    private System.Collections.IEnumerator ThrowState()
+    private IEnumerator ThrowState()
     {
         _anim.SetLayerWeight(1, 1);
         
@@ -341,7 +341,7 @@ public class PlayerController : NetworkBehaviour
         TransitionToActionState(ActionState.Idle);
     }
     
-    private System.Collections.IEnumerator KickState()
+    private IEnumerator KickState()
     {
         _currentSpeed = 0;
         _anim.SetLayerWeight(2, 1);
@@ -354,7 +354,7 @@ public class PlayerController : NetworkBehaviour
     }
     
     
-    private System.Collections.IEnumerator RagdollState()
+    private IEnumerator RagdollState()
     {
         _currentSpeed = 0;
         canMove = false;
@@ -374,7 +374,7 @@ public class PlayerController : NetworkBehaviour
     }
     
 
-    private System.Collections.IEnumerator StandUpState()
+    private IEnumerator StandUpState()
     {
         _anim.SetBool("isStandingUp", true);
         _anim.SetLayerWeight(2, 1);
@@ -441,7 +441,7 @@ public class PlayerController : NetworkBehaviour
         
         if (Physics.Raycast(orientation.position, orientation.TransformDirection(Vector3.forward), out RaycastHit hit, 100f))
         {
-            Debug.DrawRay(orientation.position, orientation.TransformDirection(Vector3.forward) * hit.distance, UnityEngine.Color.green);
+            Debug.DrawRay(orientation.position, orientation.TransformDirection(Vector3.forward) * hit.distance, Color.green);
         }
         Vector3 moveInput = orientation.forward * _verticalInput + orientation.right * _horizontalInput;
         
